@@ -57,7 +57,7 @@ public class InstallTests
     [Fact]
     public void FreshInstallPlacesEveryRequiredFileThenRollsBack()
     {
-        Sandbox.WriteFirefox(Path.Combine(Sandbox.ProgramFiles, "Mozilla Firefox"));
+        Sandbox.WriteFirefox(Sandbox.Firefox);
         var required = (string[])typeof(Installer).GetField("Required",
             BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         InstallUntil91(() => {
@@ -70,7 +70,7 @@ public class InstallTests
     [Fact]
     public void InstallOverAnExistingInstallKeepsSettingsAndRestoresOldFiles()
     {
-        Sandbox.WriteFirefox(Path.Combine(Sandbox.ProgramFiles, "Mozilla Firefox"));
+        Sandbox.WriteFirefox(Sandbox.Firefox);
         Directory.CreateDirectory(Installed("runtime/firefox"));
         File.WriteAllText(Installed("runtime/firefox/application.ini"), "old browser");
         File.WriteAllText(Installed("Scales.exe"), "old scales");
@@ -101,23 +101,20 @@ public class InstallTests
     [Fact]
     public void OpenPosRefusesBeforeAnythingChanges()
     {
-        Sandbox.WriteFirefox(Path.Combine(Sandbox.ProgramFiles, "Mozilla Firefox"));
-        string marker = Path.Combine(Environment.GetFolderPath(
-            Environment.SpecialFolder.CommonApplicationData), "AirPoint", "pos-open");
-        Directory.CreateDirectory(Path.GetDirectoryName(marker));
-        File.WriteAllText(marker, "");
+        Sandbox.WriteFirefox(Sandbox.Firefox);
+        Sandbox.OpenPos();
         Installer.RefuseIfPosOpen = true;
         Assert.IsType<PosOpenException>(Install((value, message) => { }));
         Assert.Empty(InstalledFiles());
         Assert.Empty(Workspaces());
-        File.SetLastWriteTime(marker, DateTime.Now.AddMinutes(-5));
+        File.SetLastWriteTime(Sandbox.PosMarker, DateTime.Now.AddMinutes(-5));
         Assert.False(Installer.PosOpen());
     }
 
     [Fact]
     public void CancelDuringFileMovesUndoesThem()
     {
-        Sandbox.WriteFirefox(Path.Combine(Sandbox.ProgramFiles, "Mozilla Firefox"));
+        Sandbox.WriteFirefox(Sandbox.Firefox);
         var cancellation = new CancellationTokenSource();
         int movedBeforeCancel = 0;
         Exception error = Install((value, message) => {
@@ -135,7 +132,7 @@ public class InstallTests
     [Fact]
     public void OnlyOldWorkspacesWithoutRecoveryAreRemoved()
     {
-        Sandbox.WriteFirefox(Path.Combine(Sandbox.ProgramFiles, "Mozilla Firefox"));
+        Sandbox.WriteFirefox(Sandbox.Firefox);
         string stale = Path.Combine(Sandbox.ProgramFiles, ".ap-stale");
         string recovery = Path.Combine(Sandbox.ProgramFiles, ".ap-recovery");
         string recent = Path.Combine(Sandbox.ProgramFiles, ".ap-recent");

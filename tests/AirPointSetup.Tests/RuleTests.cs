@@ -36,7 +36,7 @@ public class RuleTests
     [Fact]
     public void IsUsableFirefoxNeedsMatchingMachinesForTheBitness()
     {
-        string browser = Path.Combine(Sandbox.ProgramFiles, "Mozilla Firefox");
+        string browser = Sandbox.Firefox;
         Sandbox.WriteFirefox(browser, 0x014c, 0x014c);
         Assert.True(Installer.IsUsableFirefox(browser, false));
         Sandbox.WriteFirefox(browser);

@@ -12,6 +12,9 @@ using Xunit;
 internal static class Sandbox
 {
     internal static readonly string ProgramFiles = CreateProgramFiles();
+    internal static readonly string Firefox = Path.Combine(ProgramFiles, "Mozilla Firefox");
+    internal static readonly string PosMarker = Path.Combine(Environment.GetFolderPath(
+        Environment.SpecialFolder.CommonApplicationData), "AirPoint", "pos-open");
 
     private static string CreateProgramFiles()
     {
@@ -30,9 +33,17 @@ internal static class Sandbox
         foreach (string directory in Directory.GetDirectories(ProgramFiles)) {
             Directory.Delete(directory, true);
         }
-        File.Delete(Path.Combine(Environment.GetFolderPath(
-            Environment.SpecialFolder.CommonApplicationData), "AirPoint", "pos-open"));
+        File.Delete(PosMarker);
         Installer.RefuseIfPosOpen = false;
+    }
+
+    /// <summary>
+    /// Writes a fresh POS marker, which PosOpen reads as an open POS.
+    /// </summary>
+    internal static void OpenPos()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(PosMarker));
+        File.WriteAllText(PosMarker, "");
     }
 
     /// <summary>

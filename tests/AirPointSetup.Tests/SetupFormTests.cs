@@ -41,11 +41,8 @@ public class SetupFormTests
     [Fact]
     public void FailureIsShownAndLoggedAndRetryInstallsAgain()
     {
-        Sandbox.WriteFirefox(Path.Combine(Sandbox.ProgramFiles, "Mozilla Firefox"));
-        string marker = Path.Combine(Environment.GetFolderPath(
-            Environment.SpecialFolder.CommonApplicationData), "AirPoint", "pos-open");
-        Directory.CreateDirectory(Path.GetDirectoryName(marker));
-        File.WriteAllText(marker, "");
+        Sandbox.WriteFirefox(Sandbox.Firefox);
+        Sandbox.OpenPos();
         long logged = File.Exists(Installer.LogPath)
             ? new FileInfo(Installer.LogPath).Length : 0;
         var shown = new List<string>();
@@ -54,7 +51,7 @@ public class SetupFormTests
             if (button.Text != "Retry") { return; }
             shown.Add(form.Controls.OfType<Label>().Single().Text);
             if (shown.Count == 1) {
-                File.Delete(marker);
+                File.Delete(Sandbox.PosMarker);
                 button.PerformClick();
             } else {
                 form.Close();
@@ -72,7 +69,7 @@ public class SetupFormTests
     [Fact]
     public void CancelRollsBackAndClosesTheWindow()
     {
-        Sandbox.WriteFirefox(Path.Combine(Sandbox.ProgramFiles, "Mozilla Firefox"));
+        Sandbox.WriteFirefox(Sandbox.Firefox);
         var form = new SetupForm();
         form.Shown += (sender, e) => form.Controls.OfType<Button>().Single().PerformClick();
         Assert.True(RunWindow(() => Application.Run(form), window => { }));
