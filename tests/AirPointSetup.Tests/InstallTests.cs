@@ -19,17 +19,6 @@ public class InstallTests
         return Path.Combine(Installer.InstallDir, relative);
     }
 
-    private static string[] InstalledFiles()
-    {
-        return Directory.Exists(Installer.InstallDir) ? Directory.GetFiles(
-            Installer.InstallDir, "*", SearchOption.AllDirectories) : new string[0];
-    }
-
-    private static string[] Workspaces()
-    {
-        return Directory.GetDirectories(Sandbox.ProgramFiles, ".ap-*");
-    }
-
     private static Exception Install(Action<int, string> report,
         CancellationToken cancellation = default(CancellationToken))
     {
@@ -50,7 +39,7 @@ public class InstallTests
         });
         Assert.True(reached, error == null ? "No error." : error.ToString());
         Assert.IsType<PlatformNotSupportedException>(error);
-        Assert.Empty(Workspaces());
+        Assert.Empty(Sandbox.Workspaces());
         return messages;
     }
 
@@ -64,7 +53,7 @@ public class InstallTests
             Assert.All(required, file => Assert.True(File.Exists(Installed(file)), file));
             Assert.True(Installer.IsUsableFirefox(Installed("runtime/firefox"), true));
         });
-        Assert.Empty(InstalledFiles());
+        Assert.Empty(Sandbox.InstalledFiles());
     }
 
     [Fact]
@@ -78,7 +67,7 @@ public class InstallTests
         InstallUntil91(() => {
             Assert.StartsWith("Sample payload", File.ReadAllText(Installed("Scales.exe")));
             Assert.Equal("own settings", File.ReadAllText(Installed("bot-config.json")));
-            Assert.True(File.Exists(Path.Combine(Workspaces().Single(), "r",
+            Assert.True(File.Exists(Path.Combine(Sandbox.Workspaces().Single(), "r",
                 "firefox-runtime", "application.ini")));
         });
         Assert.Equal("old scales", File.ReadAllText(Installed("Scales.exe")));
@@ -93,7 +82,7 @@ public class InstallTests
         // No Mozilla Firefox folder exists, so any other path would try the download and fail.
         Sandbox.WriteFirefox(Installed("runtime/firefox"));
         List<string> messages = InstallUntil91(() => Assert.False(Directory.Exists(
-            Path.Combine(Workspaces().Single(), "p", "runtime", "firefox"))));
+            Path.Combine(Sandbox.Workspaces().Single(), "p", "runtime", "firefox"))));
         Assert.Contains("Using Firefox already installed for AirPoint…", messages);
         Assert.True(Installer.IsUsableFirefox(Installed("runtime/firefox"), true));
     }
@@ -105,8 +94,8 @@ public class InstallTests
         Sandbox.OpenPos();
         Installer.RefuseIfPosOpen = true;
         Assert.IsType<PosOpenException>(Install((value, message) => { }));
-        Assert.Empty(InstalledFiles());
-        Assert.Empty(Workspaces());
+        Assert.Empty(Sandbox.InstalledFiles());
+        Assert.Empty(Sandbox.Workspaces());
         File.SetLastWriteTime(Sandbox.PosMarker, DateTime.Now.AddMinutes(-5));
         Assert.False(Installer.PosOpen());
     }
@@ -119,14 +108,14 @@ public class InstallTests
         int movedBeforeCancel = 0;
         Exception error = Install((value, message) => {
             if (value == 66) {
-                movedBeforeCancel = InstalledFiles().Length;
+                movedBeforeCancel = Sandbox.InstalledFiles().Length;
                 cancellation.Cancel();
             }
         }, cancellation.Token);
         Assert.IsType<OperationCanceledException>(error);
         Assert.Equal(1, movedBeforeCancel);
-        Assert.Empty(InstalledFiles());
-        Assert.Empty(Workspaces());
+        Assert.Empty(Sandbox.InstalledFiles());
+        Assert.Empty(Sandbox.Workspaces());
     }
 
     [Fact]
@@ -142,6 +131,7 @@ public class InstallTests
         Directory.SetLastWriteTimeUtc(stale, DateTime.UtcNow.AddHours(-1));
         Directory.SetLastWriteTimeUtc(recovery, DateTime.UtcNow.AddHours(-1));
         Install((value, message) => { });
-        Assert.Equal(new[] { recent, recovery }, Workspaces().OrderBy(path => path));
+        Assert.Equal(new[] { recent, recovery },
+            Sandbox.Workspaces().OrderBy(path => path));
     }
 }

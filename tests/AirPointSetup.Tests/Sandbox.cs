@@ -37,6 +37,17 @@ internal static class Sandbox
         Installer.RefuseIfPosOpen = false;
     }
 
+    internal static string[] InstalledFiles()
+    {
+        return Directory.Exists(Installer.InstallDir) ? Directory.GetFiles(
+            Installer.InstallDir, "*", SearchOption.AllDirectories) : new string[0];
+    }
+
+    internal static string[] Workspaces()
+    {
+        return Directory.GetDirectories(ProgramFiles, ".ap-*");
+    }
+
     /// <summary>
     /// Writes a fresh POS marker, which PosOpen reads as an open POS.
     /// </summary>

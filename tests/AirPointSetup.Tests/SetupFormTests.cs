@@ -73,8 +73,7 @@ public class SetupFormTests
         var form = new SetupForm();
         form.Shown += (sender, e) => form.Controls.OfType<Button>().Single().PerformClick();
         Assert.True(RunWindow(() => Application.Run(form), window => { }));
-        Assert.Empty(Directory.GetDirectories(Sandbox.ProgramFiles, ".ap-*"));
-        Assert.False(Directory.Exists(Installer.InstallDir) && Directory.GetFiles(
-            Installer.InstallDir, "*", SearchOption.AllDirectories).Any());
+        Assert.Empty(Sandbox.Workspaces());
+        Assert.Empty(Sandbox.InstalledFiles());
     }
 }
