@@ -46,7 +46,8 @@ public class SetupFormTests
         long logged = File.Exists(Installer.LogPath)
             ? new FileInfo(Installer.LogPath).Length : 0;
         var shown = new List<string>();
-        Assert.True(RunWindow(() => typeof(Program).Assembly.EntryPoint.Invoke(null, null), form => {
+        Action main = () => typeof(Program).Assembly.EntryPoint.Invoke(null, null);
+        Assert.True(RunWindow(main, form => {
             Button button = form.Controls.OfType<Button>().Single();
             if (button.Text != "Retry") { return; }
             shown.Add(form.Controls.OfType<Label>().Single().Text);
