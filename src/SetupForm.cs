@@ -63,8 +63,11 @@ internal sealed class SetupForm : Form
             Installer.Launch();
         } catch (Exception error) {
             cancellation = null;
-            if (!(error is OperationCanceledException && token.IsCancellationRequested)) {
-                Installer.Log(error);
+            // Install checks for cancellation only up to its report for 91, so a cancel can still
+            // end in another failure; the window closes all the same once Install has returned.
+            bool cancelled = token.IsCancellationRequested;
+            if (!(error is OperationCanceledException && cancelled)) { Installer.Log(error); }
+            if (!cancelled) {
                 status.Text = error.Message + " Details are in " + Installer.LogPath + ".";
                 button.Text = "Retry";
                 return;
