@@ -87,11 +87,11 @@ internal static class Installer
     /// </summary>
     internal static void Launch()
     {
-        string team = Path.Combine(InstallDir, "launcher", "AirPoint.exe");
-        if (!File.Exists(team)) {
+        string launcher = Path.Combine(InstallDir, "launcher", "AirPoint.exe");
+        if (!File.Exists(launcher)) {
             throw new FileNotFoundException("The AirPoint launcher is missing.");
         }
-        var start = new ProcessStartInfo(team) {
+        var start = new ProcessStartInfo(launcher) {
             WorkingDirectory = InstallDir,
             UseShellExecute = false
         };
