@@ -145,12 +145,12 @@ internal static class Installer
         string backupBrowser = Path.Combine(recovery, "firefox-runtime");
         string stagedBrowser = Path.Combine(stage, "runtime", "firefox");
         // Rollback bookkeeping: browserMoved, installed and backedUp record only moves that
-        // finished. keepRecovery stays true unless rollback itself fails, and the finally block
+        // finished. removeWorkspace stays true unless rollback itself fails, and the finally block
         // deletes the workspace only while it is true.
         bool browserMoved = false;
         var installed = new List<string>();
         var backedUp = new List<string>();
-        bool keepRecovery = true;
+        bool removeWorkspace = true;
         try {
             cancellation.ThrowIfCancellationRequested();
             // The current workspace does not exist yet, but it is passed so it can never be
@@ -278,7 +278,7 @@ internal static class Installer
                     File.Move(Path.Combine(recovery, file), Path.Combine(InstallDir, file));
                 }
             } catch (Exception rollbackError) {
-                keepRecovery = false;
+                removeWorkspace = false;
                 throw new IOException("Recovery files are in " + recovery, rollbackError);
             }
             // A bare throw rethrows the original failure with its stack intact.
@@ -288,7 +288,7 @@ internal static class Installer
             // is removed on a later run only if it has no r subfolder and is older than 30
             // minutes.
             try {
-                if (keepRecovery && Directory.Exists(workspace)) {
+                if (removeWorkspace && Directory.Exists(workspace)) {
                     Directory.Delete(workspace, true);
                 }
             } catch (IOException) { } catch (UnauthorizedAccessException) { }
