@@ -586,19 +586,19 @@ internal static class Installer
             FileMode.Open, FileAccess.Read, FileShare.Read, 131072,
             FileOptions.RandomAccess))
         using (var reader = new BinaryReader(source, Encoding.ASCII, true)) {
-            // The last 32 bytes hold three Int64 values and an eight-byte marker. The first
-            // archive is read through PayloadStream with common and x86 as its two numbers. The
-            // second starts at x86Offset, which must equal common + x86, and runs up to the
-            // trailer.
+            // The last 32 bytes hold three Int64 values and an eight-byte marker: the common
+            // archive's offset and length, then x86Offset. The x86 archive starts at x86Offset,
+            // which must equal commonOffset + commonLength, and runs up to the trailer.
             source.Seek(-32, SeekOrigin.End);
-            long common = reader.ReadInt64(), x86 = reader.ReadInt64();
+            long commonOffset = reader.ReadInt64(), commonLength = reader.ReadInt64();
             long x86Offset = reader.ReadInt64();
             string marker = Encoding.ASCII.GetString(reader.ReadBytes(8));
-            if (common < 1 || x86 < 1 || x86Offset != common + x86 ||
+            if (commonOffset < 1 || commonLength < 1 ||
+                x86Offset != commonOffset + commonLength ||
                 x86Offset >= source.Length - 32 || marker != "APSETUP2") {
                 throw new InvalidDataException("The bundled setup payload is missing.");
             }
-            using (var commonStream = new PayloadStream(source, common, x86))
+            using (var commonStream = new PayloadStream(source, commonOffset, commonLength))
             using (var x86Stream = new PayloadStream(source, x86Offset,
                 source.Length - 32 - x86Offset))
             using (var commonArchive = new ZipArchive(commonStream, ZipArchiveMode.Read))
