@@ -301,7 +301,7 @@ internal static class Installer
         string script = Path.Combine(updateDir, "ap-update.ps1");
         if (!File.Exists(script)) { return; }
         string version = typeof(Installer).Assembly.GetCustomAttributes(
-            typeof(AssemblyFileVersionAttribute), false) .Cast<AssemblyFileVersionAttribute>()
+            typeof(AssemblyFileVersionAttribute), false).Cast<AssemblyFileVersionAttribute>()
             .Select(a => a.Version).FirstOrDefault() ?? "0.0.0";
         File.WriteAllText(Path.Combine(updateDir, "version.txt"),
             string.Join(".", version.Split('.').Take(3)));
@@ -309,8 +309,7 @@ internal static class Installer
             @"WindowsPowerShell\v1.0\powershell.exe");
         // The start time is formatted without a zone, so Task Scheduler reads it as local time; an
         // install at 14:00 gives checks at 14:05, 14:35 and so on.
-        DateTime now = DateTime.Now; DateTime firstCheck = now.AddMinutes(5);
-        string firstCheckText = firstCheck.ToString("yyyy-MM-dd'T'HH:mm:ss");
+        string firstCheckText = DateTime.Now.AddMinutes(5).ToString("yyyy-MM-dd'T'HH:mm:ss");
         string updateXml = "<?xml version=\"1.0\" encoding=\"UTF-16\"?>" +
             "<Task version=\"1.2\" xmlns=\"http://schemas.microsoft.com/windows/2004/02/mit/task\"><RegistrationInfo>" +
             "<Description>AirPoint: installs a new version by itself while the POS is closed.</Description>" +
