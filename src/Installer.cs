@@ -554,8 +554,8 @@ internal static class Installer
         }
         string unpacked = Path.Combine(workspace, "firefox-package");
         var start = new ProcessStartInfo(extractor,
-            "x -y -bd -bso0 -bsp0 -bse0 -o" + '"' + unpacked + '"' + " " + '"' +
-            package + '"' + " core/*") { UseShellExecute = false, CreateNoWindow = true };
+            "x -y -bd -bso0 -bsp0 -bse0 -o\"" + unpacked + "\" \"" + package + "\" core/*") {
+                UseShellExecute = false, CreateNoWindow = true };
         using (Process process = Process.Start(start)) {
             var wait = Stopwatch.StartNew();
             while (!process.WaitForExit(200)) {
